@@ -135,7 +135,7 @@ namespace Scenes
             m_btnLogin.interactable = false;
 
             LoginRequest jsonRequest = new LoginRequest(userName, password);
-            StaxWebRequest<LoginResponse> request = new StaxWebRequest<LoginResponse>(WebConfig.webHostAPI + "login.php", jsonRequest);
+            TeldelixWebRequest<LoginResponse> request = new TeldelixWebRequest<LoginResponse>(WebConfig.webHostAPI + "login.php", jsonRequest);
             request.canUserRetry = false;
             request.ignoreFatalErrors = true;
             StartCoroutine(OnLoginResponse(request));
@@ -153,7 +153,7 @@ namespace Scenes
             m_btnLogin.interactable = false;
 
             LoginRequest jsonRequest = new LoginRequest(userID, sessionToken);
-            StaxWebRequest<LoginResponse> request = new StaxWebRequest<LoginResponse>(WebConfig.webHostAPI + "login.php", jsonRequest);
+            TeldelixWebRequest<LoginResponse> request = new TeldelixWebRequest<LoginResponse>(WebConfig.webHostAPI + "login.php", jsonRequest);
             request.canUserRetry = false;
             request.ignoreFatalErrors = true;
             StartCoroutine(OnLoginResponse(request));
@@ -163,7 +163,7 @@ namespace Scenes
         /// Processes the result of a login attempt.
         /// </summary>
         /// <param name="request">The WebRequest object containing the response data.</param>
-        private IEnumerator OnLoginResponse(StaxWebRequest<LoginResponse> request)
+        private IEnumerator OnLoginResponse(TeldelixWebRequest<LoginResponse> request)
         {
             // Clears any user left from an earlier attempt before the request is sent. Only codes
             // 1 and 3 set up a user again.
@@ -313,7 +313,7 @@ namespace Scenes
             if (didConfirm)
             {
                 JsonRequest jsonRequest = new JsonRequest();
-                StaxWebRequest<JsonResponse> request = new StaxWebRequest<JsonResponse>(WebConfig.webHostAPI + "convertData.php", jsonRequest);
+                TeldelixWebRequest<JsonResponse> request = new TeldelixWebRequest<JsonResponse>(WebConfig.webHostAPI + "convertData.php", jsonRequest);
                 request.canUserRetry = false;
                 request.ignoreFatalErrors = true;
                 m_ProgressDialog = ProgressDialog.Create("Updating Data...");
@@ -329,7 +329,7 @@ namespace Scenes
             }
         }
 
-        private IEnumerator OnUpdateResponse(StaxWebRequest<JsonResponse> request)
+        private IEnumerator OnUpdateResponse(TeldelixWebRequest<JsonResponse> request)
         {
             yield return request.SendWebRequest();
 

@@ -196,7 +196,7 @@ namespace Data.Json
         /// Minimum and maximum start at zero, so the local origin is always inside the result. For
         /// the unit square centred on the origin this has no effect.
         /// </summary>
-        private Rect GetBounds(Vector2[] vertices)
+        protected Rect GetBounds(Vector2[] vertices)
         {
             var minimum = Vector2.zero;
             var maximum = Vector2.zero;
@@ -598,7 +598,7 @@ namespace Data.Json
         /// departure from the snapshot that ends it; either falls back to the current time when
         /// that snapshot is missing.
         /// </summary>
-        public void SetSnapshot(DateTime date, uint facilityID, Vector3 position, float rotation)
+        public void SetSnapshot(DateTime date, uint facilityID, Vector3 position, float rotation = 0)
         {
             var oldSnapshot = GetSnapshot(date);
 

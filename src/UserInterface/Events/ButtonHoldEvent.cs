@@ -3,7 +3,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 
 using Data.Config;
-using Data.Serialization;
 using Data.User;
 
 namespace UserInterface.Events {

@@ -6,7 +6,6 @@ using UnityEngine.UI;
 
 using Data.Config;
 using Data.Json;
-using Data.Serialization;
 using Data.User;
 
 using UserInterface.Dialogs;

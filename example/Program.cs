@@ -1,0 +1,122 @@
+// The example does the Unity player's part: it registers the builders of the app's scenes, starts
+// at the Login scene, runs the frame loop, and turns typed lines into input (see README.md).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UserInterface.Generic;
+
+namespace Example
+{
+    public static class Program
+    {
+        const float k_FrameTime = 1 / 30f;
+        static readonly HashSet<GameObject> s_Shown = new HashSet<GameObject>();
+        static string s_SceneName;
+
+        public static void Main()
+        {
+            Scenes.Register();
+            SceneManager.LoadScene("Login");
+            Player.RunUntilIdle();
+            PrintNewObjects();
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                if (line.Trim().Length == 0) continue;
+                try { Run(line.Trim()); }
+                catch (Exception e) { Console.WriteLine("! " + e.Message); }
+                Player.RunUntilIdle();
+                PrintNewObjects();
+            }
+            PlayerPrefs.Save();
+        }
+
+        public static void Run(string line)
+        {
+            var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            string Arg(int i) => i < words.Length ? words[i] : throw new ArgumentException("missing argument in: " + line);
+            float Number(int i) => float.Parse(Arg(i), CultureInfo.InvariantCulture);
+            switch (words[0])
+            {
+                case "type":
+                    var field = Find<InputField>(Arg(1));
+                    field.text = words.Length > 2 ? words[2] : "";
+                    EventSystem.current.SetSelectedGameObject(field.gameObject);
+                    break;
+                case "key": Input.Press(Key(Arg(1))); break;
+                case "hold": Input.Hold(Key(Arg(1))); break;
+                case "up": Input.Release(Key(Arg(1))); break;
+                case "click": Find<Button>(Arg(1)).onClick.Invoke(); break;
+                case "toggle": Find<Toggle>(Arg(1)).isOn = Arg(2) == "on"; break;
+                case "select": Find<ListBox>(Arg(1)).selectedIndex = int.Parse(Arg(2)); break;
+                case "mouse": Input.mousePosition = new Vector3(Number(1), Number(2)); break;
+                case "scroll": Input.mouseScrollDelta = new Vector2(0, Number(1)); break;
+                case "pointer":
+                    var target = FindObject(Arg(2));
+                    var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
+                    foreach (var handler in target.GetComponents<IPointerDownHandler>()) if (Arg(1) == "down") handler.OnPointerDown(data);
+                    foreach (var handler in target.GetComponents<IPointerUpHandler>()) if (Arg(1) == "up") handler.OnPointerUp(data);
+                    break;
+                case "wait":
+                    for (var t = 0f; t < Number(1); t += k_FrameTime) Player.Frame(k_FrameTime);
+                    break;
+                case "show":
+                    var roots = words.Length > 1 ? new[] { FindObject(line.Substring(5)) } : SceneManager.GetActiveScene().GetRootGameObjects();
+                    foreach (var root in roots) Print(root.transform, "");
+                    break;
+                default: throw new ArgumentException("unknown command: " + words[0]);
+            }
+        }
+
+        static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+
+        static GameObject FindObject(string path) => GameObject.Find(path) ?? throw new ArgumentException("no active object " + path);
+
+        /// <summary>A control the user can't use (not interactable, or in a blocked group) is refused.</summary>
+        static T Find<T>(string path) where T : Component
+        {
+            var component = FindObject(path).GetComponent<T>() ?? throw new ArgumentException(path + " has no " + typeof(T).Name);
+            if (component is Selectable selectable && !selectable.IsInteractable()) throw new ArgumentException(path + " is not interactable");
+            return component;
+        }
+
+        static void Print(Transform transform, string indent)
+        {
+            if (!transform.gameObject.activeSelf) return;
+            Console.WriteLine(indent + transform.name + Describe(transform.gameObject));
+            foreach (Transform child in transform) Print(child, indent + "  ");
+        }
+
+        static string Describe(GameObject go)
+        {
+            var parts = new List<string>();
+            foreach (var text in go.GetComponents<Text>()) parts.Add("\"" + text.text.Replace("\n", "\\n") + "\"");
+            foreach (var input in go.GetComponents<InputField>()) parts.Add("input \"" + input.text + "\"");
+            foreach (var toggle in go.GetComponents<Toggle>()) parts.Add(toggle.isOn ? "on" : "off");
+            foreach (var selectable in go.GetComponents<Selectable>()) if (!selectable.IsInteractable()) parts.Add("not interactable");
+            return parts.Count == 0 ? "" : ": " + string.Join(", ", parts);
+        }
+
+        /// <summary>Prints the scene's name when it changed, else each object that appeared at the root (dialogs).</summary>
+        static void PrintNewObjects()
+        {
+            var roots = SceneManager.GetActiveScene().GetRootGameObjects();
+            if (SceneManager.GetActiveScene().name != s_SceneName)
+            {
+                s_SceneName = SceneManager.GetActiveScene().name;
+                Console.WriteLine("--- scene " + s_SceneName);
+            }
+            else
+            {
+                foreach (var root in roots.Where(r => r.activeInHierarchy && !s_Shown.Contains(r))) Print(root.transform, "> ");
+            }
+            s_Shown.Clear();
+            s_Shown.UnionWith(roots);
+        }
+    }
+}

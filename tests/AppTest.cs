@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using Data.User;
+using Example;
+using Server;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UserInterface;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the app as the example does, against a fresh in-process server: a test types the
+    /// example's commands and reads what is shown.
+    /// </summary>
+    public abstract class AppTest : IDisposable
+    {
+        protected readonly StandInServer m_Server = StandInServer.Start();
+
+        protected AppTest()
+        {
+            Example.Scenes.Register();
+            WebConfig.settings.productionAPI = m_Server.baseUrl + "api/";
+            WebConfig.settings.developmentAPI = m_Server.baseUrl + "dev/api/";
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "app-test-" + Guid.NewGuid());
+            UserProfile.currentUser.LogOut();
+            Start();
+        }
+
+        /// <summary>Starts the app at the Login scene, as a new start of the player does.</summary>
+        protected static void Start()
+        {
+            SceneManager.LoadScene("Login");
+            Player.RunUntilIdle();
+        }
+
+        protected static void Do(params string[] commands)
+        {
+            foreach (var command in commands)
+            {
+                Program.Run(command);
+                Player.RunUntilIdle();
+            }
+        }
+
+        protected static void LogIn(string userName, string password, params string[] then)
+        {
+            Do("type Login/Form/UserName " + userName, "type Login/Form/Password " + password, "click Login/Form/Login");
+            Do(then);
+        }
+
+        protected static string Text(string path) => GameObject.Find(path)?.GetComponent<Text>().text;
+        protected static bool Shown(string path) => GameObject.Find(path) != null;
+        protected static string Scene => SceneManager.GetActiveScene().name;
+
+        public void Dispose() => m_Server.Dispose();
+    }
+}
