@@ -15,7 +15,7 @@ namespace Example
     public static class Program
     {
         const float k_FrameTime = 1 / 30f;
-        static readonly HashSet<GameObject> s_Shown = new HashSet<GameObject>();
+        static readonly HashSet<UserInterface.Dialogs.Dialog> s_Shown = new HashSet<UserInterface.Dialogs.Dialog>();
         static string s_SceneName;
 
         public static void Main()
@@ -29,7 +29,8 @@ namespace Example
             {
                 if (line.Trim().Length == 0) continue;
                 try { Run(line.Trim()); }
-                catch (Exception e) { Console.WriteLine("! " + e.Message); }
+                catch (ArgumentException e) { Console.WriteLine("! " + e.Message); }
+                catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
                 Player.RunUntilIdle();
                 PrintNewObjects();
             }
@@ -66,6 +67,7 @@ namespace Example
                     for (var t = 0f; t < Number(1); t += k_FrameTime) Player.Frame(k_FrameTime);
                     break;
                 case "show":
+                    if (words.Length > 1) Console.WriteLine("at " + FindObject(line.Substring(5)).transform.position);
                     var roots = words.Length > 1 ? new[] { FindObject(line.Substring(5)) } : SceneManager.GetActiveScene().GetRootGameObjects();
                     foreach (var root in roots) Print(root.transform, "");
                     break;
@@ -75,7 +77,25 @@ namespace Example
 
         static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
 
-        static GameObject FindObject(string path) => GameObject.Find(path) ?? throw new ArgumentException("no active object " + path);
+        /// <summary>
+        /// An active object by its path of names from a scene root (the newest root of a name
+        /// first); "Name[i]" is the i-th active child of that name, counted from 0.
+        /// </summary>
+        public static GameObject FindObject(string path)
+        {
+            var parts = path.Trim('/').Split('/');
+            var candidates = SceneManager.GetActiveScene().GetRootGameObjects().Select(r => r.transform).Reverse();
+            Transform found = null;
+            foreach (var part in parts)
+            {
+                var name = part.Split('[')[0];
+                var index = part.Contains('[') ? int.Parse(part.Split('[', ']')[1]) : 0;
+                found = candidates.Where(t => t.name == name && t.gameObject.activeInHierarchy).Skip(index).FirstOrDefault();
+                if (found == null) throw new ArgumentException("no active object " + path);
+                candidates = found.Cast<Transform>();
+            }
+            return found.gameObject;
+        }
 
         /// <summary>A control the user can't use (not interactable, or in a blocked group) is refused.</summary>
         static T Find<T>(string path) where T : Component
@@ -102,21 +122,18 @@ namespace Example
             return parts.Count == 0 ? "" : ": " + string.Join(", ", parts);
         }
 
-        /// <summary>Prints the scene's name when it changed, else each object that appeared at the root (dialogs).</summary>
+        /// <summary>Prints the scene's name when it changed, else each dialog that opened.</summary>
         static void PrintNewObjects()
         {
-            var roots = SceneManager.GetActiveScene().GetRootGameObjects();
+            var dialogs = SceneManager.GetActiveScene().GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<UserInterface.Dialogs.Dialog>()).ToList();
             if (SceneManager.GetActiveScene().name != s_SceneName)
             {
                 s_SceneName = SceneManager.GetActiveScene().name;
                 Console.WriteLine("--- scene " + s_SceneName);
             }
-            else
-            {
-                foreach (var root in roots.Where(r => r.activeInHierarchy && !s_Shown.Contains(r))) Print(root.transform, "> ");
-            }
+            foreach (var dialog in dialogs.Where(d => !s_Shown.Contains(d))) Print(dialog.transform, "> ");
             s_Shown.Clear();
-            s_Shown.UnionWith(roots);
+            s_Shown.UnionWith(dialogs);
         }
     }
 }

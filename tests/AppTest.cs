@@ -50,8 +50,14 @@ namespace Tests
             Do(then);
         }
 
-        protected static string Text(string path) => GameObject.Find(path)?.GetComponent<Text>().text;
-        protected static bool Shown(string path) => GameObject.Find(path) != null;
+        protected static GameObject Find(string path) => Program.FindObject(path);
+        protected static string Text(string path) => Find(path).GetComponent<Text>().text;
+
+        protected static bool Shown(string path)
+        {
+            try { return Find(path) != null; }
+            catch (ArgumentException) { return false; }
+        }
         protected static string Scene => SceneManager.GetActiveScene().name;
 
         public void Dispose() => m_Server.Dispose();

@@ -27,7 +27,7 @@ namespace Tests
             LogIn("pilot", "wrong");
             Assert.Equal("Error: Incorrect username or password", Text("InfoDialog/Message"));
             Assert.True(Shown("Login/Form"));
-            Assert.Equal("", GameObject.Find("Login/Form/UserName").GetComponent<UnityEngine.UI.InputField>().text);
+            Assert.Equal("", Find("Login/Form/UserName").GetComponent<UnityEngine.UI.InputField>().text);
             Assert.False(UserProfile.GetSavedLoginCredentials(out _, out _, out _));
             Do("click InfoDialog/OK");
             Assert.False(Shown("InfoDialog"));

@@ -125,6 +125,7 @@ namespace UnityEngine
 
         static object Convert(JToken value, Type type, Transform root, object current)
         {
+            if (current == null && typeof(UnityEventBase).IsAssignableFrom(type)) current = Activator.CreateInstance(type);
             if (current is UnityEventBase unityEvent)
             {
                 foreach (var call in value.Values<string>())

@@ -129,20 +129,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        /// <summary>Finds an active object by its name or by a path of names from a scene root.</summary>
-        public static GameObject Find(string name)
-        {
-            var names = name.Trim('/').Split('/');
-            for (var i = Player.s_Roots.Count - 1; i >= 0; i--)
-            {
-                var root = Player.s_Roots[i];
-                if (root.name != names[0] || !root.gameObject.activeInHierarchy) continue;
-                var found = names.Length == 1 ? root : root.Find(string.Join("/", names.Skip(1)));
-                if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;
-            }
-            return null;
-        }
     }
 
     public class Component : Object
@@ -416,8 +402,12 @@ namespace UnityEngine
             RunCoroutines(false);
             SendAll("LateUpdate");
             RunCoroutines(true);
-            foreach (var obj in s_DestroyQueue.ToList()) DestroyNow(obj);
-            s_DestroyQueue.Clear();
+            while (s_DestroyQueue.Count > 0)
+            {
+                var queue = s_DestroyQueue.ToList();
+                s_DestroyQueue.Clear();
+                foreach (var obj in queue) DestroyNow(obj);
+            }
             SceneManager.LoadPending();
             Input.EndFrame();
         }

@@ -35,11 +35,4 @@ namespace Data.Json
         public int err_numb;
         public string err_desc;
     }
-
-    public enum ErrorCode
-    {
-        OK = 1,
-        SaveFacilityBackgroundErr = 10,
-        TruViewNotEnabled = 11,
-    }
 }

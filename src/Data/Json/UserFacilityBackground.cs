@@ -1,5 +1,7 @@
 using System;
+using Systems.Networking;
 using UnityEngine;
+using UserInterface;
 
 namespace Data.Json
 {
@@ -36,6 +38,12 @@ namespace Data.Json
             metaFlags = other.metaFlags;
             version = other.version;
             texture = other.texture;
+        }
+
+        // The saved image, by its version so a new one is not taken from a cache.
+        public ImageDownloader.Request GetDownloadRequestData()
+        {
+            return new ImageDownloader.Request(WebConfig.webHostAPI + "backgrounds/" + facilityID + ".jpg?v=" + version, downloaded => texture = downloaded);
         }
 
         private bool GetFlag(int flag)

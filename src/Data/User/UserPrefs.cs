@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Data.Json;
+using UserInterface;
 
 namespace Data.User
 {
@@ -17,6 +19,13 @@ namespace Data.User
         public float ConvertFeetToPreferredUnit(float feet)
         {
             return unit == 1 ? feet * 0.3048f : feet;
+        }
+
+        public void SavePreferences()
+        {
+            var request = new SavePreferencesRequest();
+            request.prefs = this;
+            RequestQueue.AddRequest(new TeldelixWebRequest<JsonResponse>(WebConfig.webHostAPI + "savePreferences.php", request));
         }
     }
 }

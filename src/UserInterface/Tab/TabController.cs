@@ -2,7 +2,8 @@ using UnityEngine;
 
 namespace UserInterface.Tab {
 	/// <summary>
-	/// A tab of the main menu; its content is shown while it is open.
+	/// A tab of the main menu; its content is shown while it is open, from before OnOpen until
+	/// after OnClose.
 	/// </summary>
 	public class TabController : MonoBehaviour {
 		[SerializeField] GameObject m_Content = null;
@@ -12,16 +13,18 @@ namespace UserInterface.Tab {
 		}
 
 		public void SetOpen(bool isOpen) {
-			if (isOpen) { OnOpen(); }
-			else { OnClose(); }
+			if (isOpen) {
+				m_Content.SetActive(true);
+				OnOpen();
+			}
+			else {
+				OnClose();
+				m_Content.SetActive(false);
+			}
 		}
 
-		protected virtual void OnOpen() {
-			m_Content.SetActive(true);
-		}
+		protected virtual void OnOpen() { }
 
-		protected virtual void OnClose() {
-			m_Content.SetActive(false);
-		}
+		protected virtual void OnClose() { }
 	}
 }
