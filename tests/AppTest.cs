@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
 using Data.User;
 using Example;
 using Server;
@@ -48,6 +50,30 @@ namespace Tests
         {
             Do("type Login/Form/UserName " + userName, "type Login/Form/Password " + password, "click Login/Form/Login");
             Do(then);
+        }
+
+        protected const string Tab = "MainMenu/Facilities/Tab/";
+        protected const string Views = Tab + "View/Renderer/";
+        protected static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
+
+        protected void Open(string user = "pilot", int paidLevel = 0)
+        {
+            m_Server.SetPaidLevel(paidLevel);
+            LogIn(user, user + "123", "click MainMenu/Facilities/Open");
+        }
+
+        protected static void Facility(int index) => Do($"select {Tab}FacilityList {index}");
+        protected static void Pick(string view) => Do($"toggle {Views}{view} on");
+        protected static int Count(string container) => Find(Views + container).transform.childCount;
+
+        protected JsonNode Stored(string kind, int id)
+        {
+            lock (m_Server.data) return m_Server.data["production"][kind].AsArray().First(e => (int)e["id"] == id);
+        }
+
+        protected uint StoredFacilityToday(string kind, int id)
+        {
+            lock (m_Server.data) return (uint)Stored(kind, id)["snapshots"].AsArray().Last(s => string.CompareOrdinal((string)s["dateString"], Today) <= 0)["facilityID"];
         }
 
         protected static GameObject Find(string path) => Program.FindObject(path);
