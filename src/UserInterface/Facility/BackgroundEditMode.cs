@@ -434,7 +434,7 @@ namespace UserInterface.Facility
 
 		void Update()
 		{
-			if (m_CurrentFacilityRenderer.IsMouseOverView)
+			if (m_EditModeEnabled && m_CurrentFacilityRenderer.IsMouseOverView)
 			{
 				if (!AppConstants.useMobileControls)
 				{
@@ -482,7 +482,7 @@ namespace UserInterface.Facility
 			}
 			else
 			{
-				// Leaving the view ends the drag, so returning starts from a new anchor instead of
+				// Leaving the view (or edit mode) ends the drag, so returning starts from a new anchor instead of
 				// jumping.
 				StopPanning();
 				StopRotation();
