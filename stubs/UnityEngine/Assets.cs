@@ -169,7 +169,6 @@ namespace UnityEngine
 
         public static string ToJson(object obj, bool prettyPrint = false) => JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, s_Settings);
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, s_Settings);
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => JsonConvert.PopulateObject(json, objectToOverwrite, s_Settings);
 
         sealed class UnityContractResolver : DefaultContractResolver
         {
@@ -229,7 +228,6 @@ namespace UnityEngine
 
         public static string GetString(string key, string defaultValue = "") => Prefs.TryGetValue(key, out var value) ? value : defaultValue;
         public static void SetString(string key, string value) => Prefs[key] = value;
-        public static bool HasKey(string key) => Prefs.ContainsKey(key);
         public static void DeleteKey(string key) => Prefs.Remove(key);
 
         public static void Save()

@@ -6,10 +6,8 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
+        None = 0, Return = 13, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
+        LeftShift = 304, LeftAlt = 308, Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
     }
 
     public struct Touch
@@ -32,7 +30,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         /// <summary>Holds a key (or mouse button) down until Release; it is "down" for one frame.</summary>
         public static void Hold(KeyCode key)

@@ -151,7 +151,7 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
         public Quaternion localRotation = Quaternion.identity;
 
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Transform parent { get => m_Parent; set => SetParent(value); }
         public Transform root => m_Parent == null ? this : m_Parent.root;
         public int childCount => m_Children.Count;
@@ -231,7 +231,6 @@ namespace UnityEngine
     {
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set { m_Enabled = value; Player.Refresh(gameObject, false); } }
-        public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
     }
 
     public class ScriptableObject : Object

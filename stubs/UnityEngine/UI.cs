@@ -14,7 +14,6 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public bool interactable = true;
-        public float alpha = 1;
     }
 
     public static class RectTransformUtility
@@ -51,20 +50,17 @@ namespace UnityEngine.Events
             foreach (var listener in m_Listeners.ToList()) listener.DynamicInvoke(args);
         }
 
-        public void RemoveAllListeners() => m_Listeners.Clear();
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
         public void Invoke() => Call(new object[0]);
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
         public void Invoke(T0 arg0) => Call(new object[] { arg0 });
     }
 }

@@ -130,10 +130,11 @@ namespace Data.Json
             return false;
         }
 
-        // Whether other is a parent, grandparent... of this facility on the date.
+        // Whether other is a parent, grandparent... of this facility on the date; a facility in a
+        // cycle of parents descends from itself.
         public bool IsDescendentOf(UserFacility other, DateTime date)
         {
-            var visited = new HashSet<uint> { id };
+            var visited = new HashSet<uint>();
             var parent = UserProfile.currentUser.GetUserFacilityByID(GetFacilityID(date));
             while (parent != null && visited.Add(parent.id))
             {

@@ -123,9 +123,7 @@ namespace UserInterface.Facility {
 			if (m_Facility == null) { return true; }
 
 			UserProfile user = UserProfile.currentUser;
-			// A cycle is looked for from the parent: IsDescendentOf(m_Facility, m_Facility) stops at itself.
-			UserFacility parent = user.GetUserFacilityByID(m_Facility.GetFacilityID(m_Date));
-			if (parent != null && (parent.id == m_Facility.id || parent.IsDescendentOf(m_Facility, m_Date))) {
+			if (m_Facility.IsDescendentOf(m_Facility, m_Date)) {
 				Hide();
 				return false;
 			}
