@@ -51,10 +51,9 @@ namespace UnityEngine.Networking
     {
         internal UnityWebRequest m_Request;
         public override bool isDone { get => m_Request.isDone; internal set { } }
-        public override float progress => m_Request.downloadProgress;
     }
 
-    public class UnityWebRequest : IDisposable
+    public class UnityWebRequest
     {
         static readonly HttpClient s_Client = new HttpClient();
         internal static int s_InFlight;
@@ -122,7 +121,5 @@ namespace UnityEngine.Networking
             m_Done = true;
             Interlocked.Decrement(ref s_InFlight);
         }
-
-        public void Dispose() { }
     }
 }

@@ -3,13 +3,11 @@ using UnityEngine.UI;
 
 namespace UserInterface.Generic {
 	/// <summary>
-	/// A filled polygon. Its rect is the polygon's bounds shifted by customOffset.
+	/// A filled polygon, drawn (by the engine stand-in's plain renderer) as its rect: the
+	/// polygon's bounds shifted by customOffset.
 	/// </summary>
 	public class PolygonRenderer : Image {
 		Vector2[] m_Vertices = new Vector2[0];
-		int[] m_Triangles;
-		Vector2[] m_UVs;
-		Texture m_Texture;
 		Vector2 m_CustomOffset;
 
 		public Vector2 customOffset {
@@ -20,9 +18,6 @@ namespace UserInterface.Generic {
 
 		public void Initialize(Vector2[] vertices, int[] triangles, Vector2[] uvs, Texture texture) {
 			m_Vertices = vertices;
-			m_Triangles = triangles;
-			m_UVs = uvs;
-			m_Texture = texture;
 			UpdateRect();
 		}
 
