@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Data.User;
 using UnityEngine;
 using UnityEngine.UI;
@@ -68,7 +69,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SavingSendsTheSmallerJpgWithTheFlagsAndTheNextSelectionDownloadsIt()
+        public async Task SavingSendsTheSmallerJpgWithTheFlagsAndTheNextSelectionDownloadsIt()
         {
             OpenMainHangar();
             var path = WriteImage("plan.jpg", image => image.EncodeToJPG(100));
@@ -80,7 +81,7 @@ namespace Tests
             var original = File.ReadAllBytes(path);
             var picked = new Texture2D(2, 2);
             picked.LoadImage(original);
-            var stored = new HttpClient().GetByteArrayAsync(m_Server.baseUrl + "api/backgrounds/1.jpg").Result;
+            var stored = await new HttpClient().GetByteArrayAsync(m_Server.baseUrl + "api/backgrounds/1.jpg");
             Assert.Equal(Math.Min(original.Length, picked.EncodeToJPG().Length), stored.Length);
             Assert.Equal(1, UserProfile.currentUser.facilityBackgrounds[1].version);
             Assert.Equal(5, (int)m_Server.data["production"]["backgrounds"][0]["metaFlags"]);
