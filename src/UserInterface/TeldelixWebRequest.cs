@@ -64,9 +64,11 @@ namespace UserInterface {
 		}
 
 		/// <summary>
-		/// Ends the session here and goes back to the login screen.
+		/// Ends the session here and goes back to the login screen, once: a session already ended
+		/// (by this answer's 401) is left as it is.
 		/// </summary>
 		public void LogOut() {
+			if (!UserProfile.currentUser.isLoggedIn) { return; }
 			Debug.LogWarning("Logged out: " + error);
 			UserProfile.currentUser.LogOut();
 			SceneManager.LoadScene("Login");

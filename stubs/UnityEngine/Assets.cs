@@ -132,8 +132,8 @@ namespace UnityEngine
                 {
                     var parts = call.Split(':');
                     var go = Find(root, parts[0]).gameObject;
-                    var component = go.m_Components.First(c => c.GetType().GetMethods(k_Members & ~BindingFlags.DeclaredOnly).Any(m => m.Name == parts[1]));
-                    unityEvent.AddCall(component, component.GetType().GetMethods(k_Members & ~BindingFlags.DeclaredOnly).First(m => m.Name == parts[1]));
+                    var (component, method) = go.m_Components.SelectMany(c => c.GetType().GetMethods(k_Members & ~BindingFlags.DeclaredOnly).Select(m => (c, m))).First(cm => cm.m.Name == parts[1]);
+                    unityEvent.AddCall(component, method);
                 }
                 return unityEvent;
             }

@@ -112,7 +112,7 @@ namespace Data.User
                 {
                     request.ShowError();
                 }
-                else if (request.responseCode != 401)
+                else
                 {
                     request.LogOut();
                 }
