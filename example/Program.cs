@@ -42,6 +42,10 @@ namespace Example
             var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             string Arg(int i) => i < words.Length ? words[i] : throw new ArgumentException("missing argument in: " + line);
             float Number(int i) => float.Parse(Arg(i), CultureInfo.InvariantCulture);
+            // A path may hold spaces: it is the rest of the line, less the last word where one follows.
+            var rest = line.Substring(words[0].Length).Trim();
+            string PathBeforeLastWord() => rest.Contains(' ') ? rest.Substring(0, rest.LastIndexOf(' ')) : throw new ArgumentException("missing argument in: " + line);
+            string LastWord() => rest.Substring(rest.LastIndexOf(' ') + 1);
             switch (words[0])
             {
                 case "type":
@@ -52,13 +56,13 @@ namespace Example
                 case "key": Input.Press(Key(Arg(1))); break;
                 case "hold": Input.Hold(Key(Arg(1))); break;
                 case "up": Input.Release(Key(Arg(1))); break;
-                case "click": Find<Button>(Arg(1)).onClick.Invoke(); break;
-                case "toggle": Find<Toggle>(Arg(1)).isOn = Arg(2) == "on"; break;
-                case "select": Find<ListBox>(Arg(1)).selectedIndex = int.Parse(Arg(2)); break;
+                case "click": Find<Button>(rest).onClick.Invoke(); break;
+                case "toggle": Find<Toggle>(PathBeforeLastWord()).isOn = LastWord() == "on"; break;
+                case "select": Find<ListBox>(PathBeforeLastWord()).selectedIndex = int.Parse(LastWord()); break;
                 case "mouse": Input.mousePosition = new Vector3(Number(1), Number(2)); break;
                 case "scroll": Input.mouseScrollDelta = new Vector2(0, Number(1)); break;
                 case "pointer":
-                    var target = FindObject(Arg(2));
+                    var target = FindObject(rest.Substring(Arg(1).Length).Trim());
                     var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition };
                     foreach (var handler in target.GetComponents<IPointerDownHandler>()) if (Arg(1) == "down") handler.OnPointerDown(data);
                     foreach (var handler in target.GetComponents<IPointerUpHandler>()) if (Arg(1) == "up") handler.OnPointerUp(data);
@@ -90,7 +94,7 @@ namespace Example
             {
                 var name = part.Split('[')[0];
                 var index = part.Contains('[') ? int.Parse(part.Split('[', ']')[1]) : 0;
-                found = candidates.Where(t => t.name == name && t.gameObject.activeInHierarchy).Skip(index).FirstOrDefault();
+                found = candidates.Where(t => t.name.Trim() == name.Trim() && t.gameObject.activeInHierarchy).Skip(index).FirstOrDefault();
                 if (found == null) throw new ArgumentException("no active object " + path);
                 candidates = found.Cast<Transform>();
             }
@@ -119,6 +123,7 @@ namespace Example
             foreach (var input in go.GetComponents<InputField>()) parts.Add("input \"" + input.text + "\"");
             foreach (var toggle in go.GetComponents<Toggle>()) parts.Add(toggle.isOn ? "on" : "off");
             foreach (var selectable in go.GetComponents<Selectable>()) if (!selectable.IsInteractable()) parts.Add("not interactable");
+            foreach (var graphic in go.GetComponents<Graphic>()) if (!graphic.enabled) parts.Add("hidden");
             return parts.Count == 0 ? "" : ": " + string.Join(", ", parts);
         }
 

@@ -106,6 +106,7 @@ namespace Tests
             Assert.True(shot.LoadImage(File.ReadAllBytes(path)));
             Assert.Equal((850, 600), (shot.width, shot.height));
             Assert.True(Shown(Tab + "Toolbar"));
+            Assert.False(Shown(Tab + "MoveList"));
         }
 
         [Fact]

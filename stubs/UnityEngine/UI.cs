@@ -102,7 +102,8 @@ namespace UnityEngine.UI
 
     public class Text : Graphic
     {
-        public string text = "";
+        string m_Text = "";
+        public string text { get => m_Text; set => m_Text = value ?? ""; }
         public FontStyle fontStyle;
         public int fontSize = 14;
     }
