@@ -104,14 +104,22 @@ namespace Tests
         }
 
         [Fact]
-        public void CancelRestoresTheSavedBackgroundAndDeleteRemovesIt()
+        public async Task CancelRestoresTheSavedBackgroundAndDropsAPickedImageAndDeleteRemovesIt()
         {
             OpenMainHangar();
             PickFile(Png());
-            Do($"click {Edit}EditPanel/Save", $"toggle {Edit}Edit on", "mouse 790 380", "scroll 3");
+            Do($"click {Edit}EditPanel/Save");
+            var saved = await new HttpClient().GetByteArrayAsync(m_Server.baseUrl + "api/backgrounds/1.jpg");
+            Facility(1);
+            PickFile(WriteImage("other.jpg", image => image.EncodeToJPG(100)));
+            Do($"click {Edit}EditPanel/Cancel");
+            Facility(0);
+            Do($"toggle {Edit}Edit on", "mouse 790 380", "scroll 3");
             Assert.Equal(0.53f, Background.localScale.x, 4);
             Do($"click {Edit}EditPanel/Cancel");
             Assert.Equal(0.5f, Background.localScale.x);
+            Do($"toggle {Edit}Edit on", $"click {Edit}EditPanel/Save");
+            Assert.Equal(saved, await new HttpClient().GetByteArrayAsync(m_Server.baseUrl + "api/backgrounds/1.jpg"));
             Do($"toggle {Edit}Edit on", $"click {Edit}EditPanel/Delete", "click ConfirmDialog/Confirm");
             Assert.False(Background.GetComponent<Image>().enabled);
             Assert.Empty(UserProfile.currentUser.facilityBackgrounds);

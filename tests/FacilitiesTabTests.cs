@@ -47,11 +47,23 @@ namespace Tests
             Open();
             Facility(0);
             Pick("Aircraft/N200AC");
+            Do($"click {Tab}Toolbar/Move", $"select {Tab}MoveList 0");
+            Assert.True(Shown(Views + "Aircraft/N200AC"));
+            Pick("Aircraft/N200AC");
             Do($"click {Tab}Toolbar/Move", $"select {Tab}MoveList 1");
             Assert.Equal(2, Count("Aircraft"));
             Assert.Equal(2u, StoredFacilityToday("aircraft", 2));
             Facility(1);
             Assert.True(Shown(Views + "Aircraft/N200AC"));
+        }
+
+        [Fact]
+        public void PickingAFacilityInADetailsDialogSelectsIt()
+        {
+            Open();
+            Facility(2);
+            Do($"pointer down {Views}Facilities/Hangar 2", "wait 1.2", $"pointer up {Views}Facilities/Hangar 2", $"select {Views}FacilityEfficiencyDialog/Facilities 0");
+            Assert.Equal("Hangar 2", Text(Views + "Name"));
         }
 
         [Fact]

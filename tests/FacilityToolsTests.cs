@@ -39,6 +39,9 @@ namespace Tests
             RemoveNonFleetAircraft();
             Assert.Equal(2, Count("Aircraft"));
             Assert.Equal(new Color32(192, 0, 0, 255), (Color32)Find(Timeline + "Days/Day[9]").GetComponent<Image>().color);
+            Do($"toggle {Timeline}Days/Day[8] on", $"toggle {Views}Aircraft/N200AC on", $"toggle {Timeline}Days/Day[9] on");
+            Assert.Equal("", Text(Tab + "Selected"));
+            Assert.False(Find(Tab + "Toolbar/Move").GetComponent<Button>().IsInteractable());
             Do($"toggle {Tab}Toolbar/Calendar off");
             Assert.Equal(3, Count("Aircraft"));
         }

@@ -495,7 +495,8 @@ namespace UnityEngine
             var go = (GameObject)obj;
             foreach (Transform child in go.transform) DestroyNow(child.gameObject);
             var wasActive = go.activeInHierarchy;
-            foreach (var c in go.m_Components.ToList())
+            // The Transform goes last, so OnDestroy still finds the parents.
+            foreach (var c in go.m_Components.OrderBy(component => component is Transform).ToList())
             {
                 if (wasActive && c is MonoBehaviour b && b.m_Live) Send(b, "OnDisable");
                 Kill(c);

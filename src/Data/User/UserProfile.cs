@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Data.Json;
 using Systems;
 using UnityEngine;
@@ -139,19 +140,24 @@ namespace Data.User
             onSuccessCB?.Invoke();
         }
 
-        // Entities of the answer replace those with the same id; new ones are added.
+        // An entity of the answer overwrites the one with its id in place, so whoever holds it
+        // sees the fresh data; new ones are added.
         private static void Merge<T>(List<T> entities, T[] received) where T : UserEntity
         {
             foreach (var entity in received ?? new T[0])
             {
-                var index = entities.FindIndex(e => e.id == entity.id);
-                if (index < 0)
+                var held = entities.Find(e => e.id == entity.id);
+                if (held == null)
                 {
                     entities.Add(entity);
+                    continue;
                 }
-                else
+                for (var type = entity.GetType(); type != typeof(object); type = type.BaseType)
                 {
-                    entities[index] = entity;
+                    foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        field.SetValue(held, field.GetValue(entity));
+                    }
                 }
             }
         }

@@ -109,6 +109,12 @@ namespace UserInterface.Facility
 		private void SetEditMode(bool isOn)
 		{
 			m_EditModeEnabled = isOn;
+			if (!isOn)
+			{
+				// An image picked but not saved is dropped, so no later save sends it.
+				m_BackgroundTexture = null;
+				m_OriginalBackgroundBytes = null;
+			}
 			// The renderer's own interaction is off while editing.
 			m_CurrentFacilityRenderer.interactable = !isOn;
 			m_ToggleEditMode.SetIsOnWithoutNotify(isOn);

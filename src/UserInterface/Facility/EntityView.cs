@@ -23,6 +23,7 @@ namespace UserInterface.Facility {
 
 		protected Transform m_LabelContainer;
 		ContactPointController m_ContactPoints;
+		Dialog m_DetailsDialog;
 		bool m_IsDragging, m_IsChanged;
 		Vector2 m_LastMouse;
 		float m_LastAngle;
@@ -54,7 +55,7 @@ namespace UserInterface.Facility {
 		protected virtual Dialog OpenDetailsDialog() { return null; }
 
 		public void OnHold() {
-			if (facilityRenderer.interactable) { OpenDetailsDialog(); }
+			if (facilityRenderer.interactable) { m_DetailsDialog = OpenDetailsDialog(); }
 		}
 
 		public void OnPointerDown(PointerEventData eventData) {
@@ -97,6 +98,10 @@ namespace UserInterface.Facility {
 
 		void OnDestroy() {
 			if (m_LabelContainer != null && m_Label != null) { Destroy(m_Label.gameObject); }
+			if (m_DetailsDialog != null) { m_DetailsDialog.Close(); }
+			// Destroyed while shown (the renderer hides what it removes): the renderer looks again
+			// next frame, once this view is gone, for an entity that still belongs.
+			if (gameObject.activeSelf && facilityRenderer != null) { facilityRenderer.RefreshNextFrame(); }
 		}
 
 		Vector2 MouseInParent() {

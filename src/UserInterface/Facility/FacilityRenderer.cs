@@ -32,7 +32,7 @@ namespace UserInterface.Facility {
 		UserFacility m_Facility;
 		DateTime m_Date;
 		Color m_BackColor = AppConstants.facilityBackingColor;
-		bool m_DetectCollisions, m_ShowFadedOverlay = true, m_ScreenshotMode;
+		bool m_DetectCollisions, m_ShowFadedOverlay = true, m_ScreenshotMode, m_RefreshNextFrame;
 
 		public IEnumerable<FacilityView> facilityViews { get { return Views(m_Facilities).Cast<FacilityView>(); } }
 		public IEnumerable<ObstacleView> obstacleViews { get { return Views(m_Obstacles).Cast<ObstacleView>(); } }
@@ -139,6 +139,17 @@ namespace UserInterface.Facility {
 			return true;
 		}
 
+		void Update() {
+			if (m_RefreshNextFrame) {
+				m_RefreshNextFrame = false;
+				Refresh();
+			}
+		}
+
+		internal void RefreshNextFrame() {
+			m_RefreshNextFrame = true;
+		}
+
 		public void SetSnapshotDate(DateTime date) {
 			m_Date = date;
 			Refresh();
@@ -148,6 +159,8 @@ namespace UserInterface.Facility {
 			List<UserEntity> shown = entities.ToList();
 			foreach (EntityView view in Views(container).ToList()) {
 				if (!shown.Remove(view.userEntity)) {
+					// A selected view that goes ends the selection, as its toggle going off does.
+					view.GetComponent<Toggle>().isOn = false;
 					Remove(view.gameObject);
 				} else {
 					view.SetSnapshotDate(m_Date);

@@ -729,6 +729,7 @@ namespace UserInterface.Tab
 			if (m_EfficiencyDialog == null)
 			{
 				m_EfficiencyDialog = FacilityEfficiencyDialog.Create(m_CurrentUserFacility, true, selectedDate, m_FacilityViewContainer);
+				m_EfficiencyDialog.onSelectFacilityCB += SelectFacility;
 			}
 			else
 			{
