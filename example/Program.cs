@@ -71,8 +71,8 @@ namespace Example
                     for (var t = 0f; t < Number(1); t += k_FrameTime) Player.Frame(k_FrameTime);
                     break;
                 case "show":
-                    if (words.Length > 1) Console.WriteLine("at " + FindObject(line.Substring(5)).transform.position);
-                    var roots = words.Length > 1 ? new[] { FindObject(line.Substring(5)) } : SceneManager.GetActiveScene().GetRootGameObjects();
+                    var roots = rest.Length > 0 ? new[] { FindObject(rest) } : SceneManager.GetActiveScene().GetRootGameObjects();
+                    if (rest.Length > 0) Console.WriteLine("at " + roots[0].transform.position);
                     foreach (var root in roots) Print(root.transform, "");
                     break;
                 default: throw new ArgumentException("unknown command: " + words[0]);
