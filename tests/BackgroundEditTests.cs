@@ -91,6 +91,8 @@ namespace Tests
             Facility(0);
             Assert.Equal(400, Background.GetComponent<Image>().sprite.texture.width);
             Assert.Equal("Floor", Background.parent.name);
+            Do($"toggle {Edit}Edit on", $"click {Edit}EditPanel/Save");
+            Assert.Equal(5, (int)m_Server.data["production"]["backgrounds"][0]["metaFlags"]);
         }
 
         [Fact]
@@ -116,7 +118,7 @@ namespace Tests
             Facility(0);
             Do($"toggle {Edit}Edit on", "mouse 790 380", "scroll 3");
             Assert.Equal(0.53f, Background.localScale.x, 4);
-            Do($"click {Edit}EditPanel/Cancel");
+            Do($"click {Edit}EditPanel/Cancel", "scroll 3");
             Assert.Equal(0.5f, Background.localScale.x);
             Do($"toggle {Edit}Edit on", $"click {Edit}EditPanel/Save");
             Assert.Equal(saved, await new HttpClient().GetByteArrayAsync(m_Server.baseUrl + "api/backgrounds/1.jpg"));

@@ -45,6 +45,7 @@ namespace Tests
         public void AMovedAircraftIsSavedOnTheServer()
         {
             Open();
+            Assert.False(Find(Tab + "Toolbar/Move").GetComponent<UnityEngine.UI.Button>().IsInteractable());
             Facility(0);
             Pick("Aircraft/N200AC");
             Do($"click {Tab}Toolbar/Move", $"select {Tab}MoveList 0");

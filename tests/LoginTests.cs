@@ -81,6 +81,17 @@ namespace Tests
         }
 
         [Fact]
+        public void DataConversionThatFailsShowsTheFormAgain()
+        {
+            LogIn("convert", "convert123");
+            m_Server.Stop();
+            Do("click ConfirmDialog/Confirm");
+            Assert.StartsWith("Error: The request failed.", Text("InfoDialog/Message"));
+            Assert.True(Shown("Login/Form"));
+            Assert.True(Find("Login/Form/Login").GetComponent<UnityEngine.UI.Button>().interactable);
+        }
+
+        [Fact]
         public void SavedSessionLogsInByItselfOnTheNextStart()
         {
             LogIn("pilot", "pilot123");

@@ -102,7 +102,7 @@ namespace Scenes
             // mode.
             string userName = m_InputUserName.text.ToLowerInvariant();
             // If the user name begins and ends with an underscore, assume it's a developer account
-            if (userName.StartsWith("_") && userName.EndsWith("_"))
+            if (userName.Length > 1 && userName.StartsWith("_") && userName.EndsWith("_"))
             {
                 // The mode is set here, before Login builds the request URL from
                 // WebConfig.webHostAPI.
@@ -340,6 +340,7 @@ namespace Scenes
             {
                 // There was connection error
                 request.ShowError();
+                OnLoginFailed();
                 yield break;
             }
             else if (request.response.error.err_numb == 1) // 1 is Success
@@ -349,6 +350,7 @@ namespace Scenes
             else
             {
                 request.ShowError();
+                OnLoginFailed();
             }
         }
 

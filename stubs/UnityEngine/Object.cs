@@ -492,7 +492,11 @@ namespace UnityEngine
                 Kill(component);
                 return;
             }
-            var go = (GameObject)obj;
+            if (!(obj is GameObject go))
+            {
+                obj.m_Destroyed = true; // an asset such as a texture
+                return;
+            }
             foreach (Transform child in go.transform) DestroyNow(child.gameObject);
             var wasActive = go.activeInHierarchy;
             // The Transform goes last, so OnDestroy still finds the parents.

@@ -116,7 +116,8 @@ namespace UserInterface.Facility
 				m_OriginalBackgroundBytes = null;
 			}
 			// The renderer's own interaction is off while editing.
-			m_CurrentFacilityRenderer.interactable = !isOn;
+			if (m_CurrentFacilityRenderer != null)
+				m_CurrentFacilityRenderer.interactable = !isOn;
 			m_ToggleEditMode.SetIsOnWithoutNotify(isOn);
 			RefreshUI();
 		}
@@ -130,8 +131,8 @@ namespace UserInterface.Facility
 
 				if (m_CurrentUserFacility.hasBackground)
 				{
-					m_ToggleShowSafetyMargin.SetIsOnWithoutNotify(true);
-					m_ToggleShowWalls.SetIsOnWithoutNotify(true);
+					m_ToggleShowSafetyMargin.SetIsOnWithoutNotify(m_CurrentUserFacility.backgroundMeta.showSafetyMargin);
+					m_ToggleShowWalls.SetIsOnWithoutNotify(m_CurrentUserFacility.backgroundMeta.showWalls);
 					m_ToggleCropToInterior.SetIsOnWithoutNotify(m_CurrentUserFacility.backgroundMeta.cropToInterior);
 				}
 				else
@@ -222,6 +223,7 @@ namespace UserInterface.Facility
 			var texLoaded = tex.LoadImage(fileBytes);
 			if (!texLoaded)
 			{
+				Destroy(tex);
 				InfoDialog.Create(
 					AppConstants.errorPrefix + "Could not load image.",
 					"OK",

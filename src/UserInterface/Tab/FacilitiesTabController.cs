@@ -586,6 +586,7 @@ namespace UserInterface.Tab
 			Texture2D ssCropped = new Texture2D(croppingArea.width, croppingArea.height);
 			ssCropped.SetPixels(pix);
 			ssCropped.Apply();
+			Destroy(ss);
 
 			// SHOW ALL UI
 			foreach (GameObject uiElement in m_DisableForScreenshot)
@@ -593,16 +594,16 @@ namespace UserInterface.Tab
 				uiElement.SetActive(true);
 			}
 			m_TabBackground.enabled = true;
-			// Restores the watermark from the build setting alone, not from the user preference
-			// that InitializeFacility also applies. Screenshot mode is turned off even when it was
-			// never turned on.
-			m_ScreenshotWatermark.gameObject.SetActive(BuildConfig.current.watermarkAlwaysVisible);
+			// Restores the watermark as InitializeFacility shows it. Screenshot mode is turned off
+			// even when it was never turned on.
+			m_ScreenshotWatermark.gameObject.SetActive(m_ScreenshotWatermark.sprite != null && BuildConfig.current.watermarkAlwaysVisible && UserProfile.currentUser.userPrefs.displayFacilityWatermark);
 			m_FacilityRenderer.SetScreenshotMode(false);
 			BackgroundController.visible = true;
 
 			// The file is written only after the UI is shown again, so the save dialog path is not
 			// touched until the crop is finished.
 			System.IO.File.WriteAllBytes(filePath, ssCropped.EncodeToPNG());
+			Destroy(ssCropped);
 		}
 
 		IEnumerator delayedShare(string filePath)
@@ -1416,7 +1417,7 @@ namespace UserInterface.Tab
 			// Remove is offered only when, on this date, there is something the user may remove.
 			m_btnRemoveMenu.interactable 	= (m_CurrentUserFacility != null) && ((snapshotObstacleCount > 0 && hasObstacleAccess) || (snapshotAircraftCount > 0 && hasAircraftAccess));
 			
-			m_btnMoveMenu.interactable 		= (canEditEntity && hasWriteAccessToSelection);
+			m_btnMoveMenu.interactable 		= (m_CurrentUserFacility != null) && (canEditEntity && hasWriteAccessToSelection);
 			
 			m_btnMoveMenu.GetComponentInChildren<Text>().text 					= (m_SelectedEntityView == null && hasActiveCampus) ? "Place" : "Move";
 			m_btnMoveMenu.GetComponent<TooltipButton>().TooltipText 			= (m_SelectedEntityView == null && hasActiveCampus) ? "Place Facility" : "Move to facility";

@@ -120,12 +120,12 @@ namespace UserInterface.Facility.Timeline {
 		}
 
 		/// <summary>
-		/// Leaves the selected date unchanged when the viewed month differs, and highlights only
-		/// the viewed month's day. The callback fires in both cases.
+		/// Keeps the viewed month: a date in another month is selected with no day highlighted.
+		/// The callback fires in both cases.
 		/// </summary>
 		void SetDate(DateTime date) {
 			m_SelectedDate = date;
-			SetMonth(date.Month);
+			SetMonth(m_ViewedMonth);
 			
 			if (m_ViewedMonth != date.Month) {
 				onDateChangedCB?.Invoke(selectedDate);
