@@ -171,7 +171,7 @@ namespace Data.Json
             };
         }
 
-        public virtual UnityEngine.Texture GetTexture()
+        public virtual Texture GetTexture()
         {
             return null;
         }
@@ -989,7 +989,7 @@ namespace Data.Json
             }
 
             DateTime result;
-            return !DateTime.TryParseExact($"{date} {time}", "MM-dd-yy HHmm", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out result) ? null : (DateTime?) result;
+            return !DateTime.TryParseExact($"{date} {time}", "MM-dd-yy HHmm", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out result) ? null : result;
         }
 
         /// <summary>

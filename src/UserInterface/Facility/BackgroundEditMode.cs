@@ -601,7 +601,7 @@ namespace UserInterface.Facility
 			// The stored angle is last frame's angle, so only the change since then is applied.
 			// Lowering it by 0.5 with LeftArrow adds 0.5 degrees, and UpArrow adds 1. RightArrow
 			// and DownArrow subtract the same amounts.
-			float angleChange = startDragAngle - (float)m_DragStartRotation;
+			float angleChange = startDragAngle - m_DragStartRotation;
 			m_DragStartRotation = startDragAngle;
 
 			m_EditBackgroundMeta.rotation += angleChange;

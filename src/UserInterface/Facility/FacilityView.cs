@@ -18,7 +18,7 @@ namespace UserInterface.Facility {
 	/// current user's facility write access.
 	/// </summary>
 	public class FacilityView : EntityView {
-		public Data.Json.UserFacility userFacility { get; private set; }
+		public UserFacility userFacility { get; private set; }
 		public event FacilityEfficiencyDialog.OnSelectFacilityCallback onSelectFacilityCB;
 
 		[SerializeField] FacilityRenderer m_FacilityRenderer = null;
@@ -30,7 +30,7 @@ namespace UserInterface.Facility {
 		/// The view's size is taken from the facility's bounds. The renderer is set up
 		/// display-only, so collisions, interaction and the faded overlay are all off.
 		/// </summary>
-		public void Initialize(Data.Json.UserFacility userFacility, DateTime snapshotDate, ContactPointController contactPointController, Transform labelContainer) {
+		public void Initialize(UserFacility userFacility, DateTime snapshotDate, ContactPointController contactPointController, Transform labelContainer) {
 			this.userFacility = userFacility;
 			name = userFacility.nameA+" "+userFacility.nameB;
 

@@ -57,7 +57,7 @@ namespace UserInterface.Tab
 		[SerializeField] private Image			m_ScreenshotWatermark;
 		[SerializeField] private Text			m_txtScreenshotSubText;
 
-		[SerializeField] private Help.HelpButton	m_btnHelp;
+		[SerializeField] private HelpButton			m_btnHelp;
 		[SerializeField] private BackgroundEditMode	m_BackgroundEditMode;
 
 		[SerializeField] private Color m_ListBoxItemBackgroundColor	= new Color(0.9411765f, 0.9411765f, 0.9882353f, 1f);
@@ -417,7 +417,7 @@ namespace UserInterface.Tab
 			if(doors.Length != 0)
 			{
 				// Uses the first door marked as main. If none is marked, door 0 stands in.
-				int mainDoorIndex = System.Array.FindIndex(doors, (Data.Json.UserFacility.Segment.Door d) =>
+				int mainDoorIndex = System.Array.FindIndex(doors, (UserFacility.Segment.Door d) =>
 				{
 					return d.isMainDoor;
 				});
