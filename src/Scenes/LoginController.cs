@@ -42,12 +42,12 @@ namespace Scenes
 
             // If we have login credentials saved from a previous session, try to log in automatically
             if (AppConstants.rememberLoginCredentials
-                && UserProfile.GetSavedLoginCredentials(out uint _userID, out string sessionToken, out bool isDevAccount))
+                && UserProfile.GetSavedLoginCredentials(out uint userID, out string sessionToken, out bool isDevAccount))
             {
                 // The development mode saved with the token is restored before LoginWithToken
                 // builds its request URL.
                 WebConfig.SetDevelopmentMode(isDevAccount);
-                LoginWithToken(_userID, sessionToken);
+                LoginWithToken(userID, sessionToken);
             }
             else
             {

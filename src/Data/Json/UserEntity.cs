@@ -102,36 +102,36 @@ namespace Data.Json
             }
             if (inset > 0)
             {
-                var insertVertices = new Vector2[vertices.Length];
-                Array.Copy(vertices, insertVertices, vertices.Length);      // Use the insetVertices object to store intermediate data.
+                var insetVertices = new Vector2[vertices.Length];
+                Array.Copy(vertices, insetVertices, vertices.Length);      // Use the insetVertices object to store intermediate data.
                 for (var i = 0; i < vertices.Length; i++)
                 {
-                    var nextIndex = i - 1;
-                    var nextNextIndex = i + 1;
-                    if (nextIndex < 0)
+                    var previousIndex = i - 1;
+                    var nextIndex = i + 1;
+                    if (previousIndex < 0)
                     {
-                        nextIndex = vertices.Length - 1;
+                        previousIndex = vertices.Length - 1;
                     }
-                    if (nextNextIndex == vertices.Length)
+                    if (nextIndex == vertices.Length)
                     {
-                        nextNextIndex = 0;
+                        nextIndex = 0;
                     }
-                    var difference1 = vertices[nextNextIndex] - vertices[i];
-                    var difference2 = vertices[nextIndex] - vertices[i];
+                    var difference1 = vertices[nextIndex] - vertices[i];
+                    var difference2 = vertices[previousIndex] - vertices[i];
                     difference1.Normalize();
                     difference2.Normalize();
-                    var angle = difference1 + difference2;
-                    angle.Normalize();
+                    var bisector = difference1 + difference2;
+                    bisector.Normalize();
                     if (Vector2.SignedAngle(difference1, difference2) > 0)
                     {
-                        angle *= -1;
+                        bisector *= -1;
                     }
                     // The vertex moves by the inset along the unit bisector, not along the edge
                     // normal. At a corner of the unit square with an inset of 0.1, it moves about
                     // 0.1 diagonally, which is roughly 0.07 on each axis.
-                    insertVertices[i] += angle * inset;
+                    insetVertices[i] += bisector * inset;
                 }
-                return insertVertices;
+                return insetVertices;
             }
 
             inset *= -1;
@@ -261,12 +261,12 @@ namespace Data.Json
             var otherLines = new List<LineRendererUI.Line>(otherVertices.Length);
             for (var i = 0; i < otherVertices.Length; i++)
             {
-                var next = i - 1;
-                if (next < 0)
+                var previous = i - 1;
+                if (previous < 0)
                 {
-                    next = otherVertices.Length - 1;
+                    previous = otherVertices.Length - 1;
                 }
-                var point0 = otherVertices[next];
+                var point0 = otherVertices[previous];
                 var point1 = otherVertices[i];
                 if (MathUtility.LineSegmentToRectIntersect(point0, point1, myBounds))
                 {
@@ -275,12 +275,12 @@ namespace Data.Json
             }
             for (var i = 0; i < myVertices.Length; i++)
             {
-                var nextMyIndex = i - 1;
-                if (nextMyIndex < 0)
+                var previousMyIndex = i - 1;
+                if (previousMyIndex < 0)
                 {
-                    nextMyIndex = myVertices.Length - 1;
+                    previousMyIndex = myVertices.Length - 1;
                 }
-                var myPoint0 = myVertices[nextMyIndex];
+                var myPoint0 = myVertices[previousMyIndex];
                 var myPoint1 = myVertices[i];
                 if (MathUtility.LineSegmentToRectIntersect(myPoint0, myPoint1, otherBounds))
                 {
@@ -311,12 +311,12 @@ namespace Data.Json
                 {
                     for (var i = 0; i < myVertices.Length; i++)
                     {
-                        var nextMyIndex = i - 1;
-                        if (nextMyIndex < 0)
+                        var previousMyIndex = i - 1;
+                        if (previousMyIndex < 0)
                         {
-                            nextMyIndex = myVertices.Length - 1;
+                            previousMyIndex = myVertices.Length - 1;
                         }
-                        var myPoint0 = myVertices[nextMyIndex];
+                        var myPoint0 = myVertices[previousMyIndex];
                         var myPoint1 = myVertices[i];
                         Vector2 intersectPoint;
                         if (MathUtility.LineSegmentsIntersect(myPoint0, myPoint1, hangarLine.start, hangarLine.end, out intersectPoint))
@@ -358,42 +358,41 @@ namespace Data.Json
                     continue;
                 }
 
-                var overRectBounds = entity.GetBounds(snapshotDate, -maximumCollisionDistance);
+                var otherGrownBounds = entity.GetBounds(snapshotDate, -maximumCollisionDistance);
                 var otherVertices = entity.GetCollisionVertices(snapshotDate);
-                // Despite its name, this list holds this entity's own edges that fall within the
-                // other entity's grown bounds.
-                var otherLines = new List<LineRendererUI.Line>(myVertices.Length);
+                // This entity's own edges that fall within the other entity's grown bounds.
+                var myLines = new List<LineRendererUI.Line>(myVertices.Length);
                 for (var v = 0; v < myVertices.Length; v++)
                 {
-                    var next = v - 1;
-                    if (next < 0)
+                    var previous = v - 1;
+                    if (previous < 0)
                     {
-                        next = myVertices.Length - 1;
+                        previous = myVertices.Length - 1;
                     }
-                    var point0 = myVertices[next];
+                    var point0 = myVertices[previous];
                     var point1 = myVertices[v];
-                    if (MathUtility.LineSegmentToRectIntersect(point0, point1, overRectBounds))
+                    if (MathUtility.LineSegmentToRectIntersect(point0, point1, otherGrownBounds))
                     {
-                        otherLines.Add(new LineRendererUI.Line(point0, point1, 0));
+                        myLines.Add(new LineRendererUI.Line(point0, point1, 0));
                     }
                 }
 
 
                 for (var i = 0; i < otherVertices.Length; i++)
                 {
-                    var nextOtherIndex = i - 1;
-                    if (nextOtherIndex < 0)
+                    var previousOtherIndex = i - 1;
+                    if (previousOtherIndex < 0)
                     {
-                        nextOtherIndex = otherVertices.Length - 1;
+                        previousOtherIndex = otherVertices.Length - 1;
                     }
-                    var otherPoint0 = otherVertices[nextOtherIndex];
+                    var otherPoint0 = otherVertices[previousOtherIndex];
                     var otherPoint1 = otherVertices[i];
                     if (MathUtility.LineSegmentToRectIntersect(otherPoint0, otherPoint1, myBounds))
                     {
-                        for (var j = 0; j < otherLines.Count; j++)
+                        for (var j = 0; j < myLines.Count; j++)
                         {
-                            var myPoint0 = otherLines[j].start;
-                            var myPoint1 = otherLines[j].end;
+                            var myPoint0 = myLines[j].start;
+                            var myPoint1 = myLines[j].end;
                             Vector2 otherClosestPoint0;
                             Vector2 otherClosestPoint1;
                             var myDistance = MathUtility.GetClosestPointsBetweenSegments(myPoint0, myPoint1, otherPoint0, otherPoint1,
@@ -427,12 +426,12 @@ namespace Data.Json
             {
                 for (var i = 0; i < myVertices.Length; i++)
                 {
-                    var nextMyIndex = i - 1;
-                    if (nextMyIndex < 0)
+                    var previousMyIndex = i - 1;
+                    if (previousMyIndex < 0)
                     {
-                        nextMyIndex = myVertices.Length - 1;
+                        previousMyIndex = myVertices.Length - 1;
                     }
-                    var myPoint0 = myVertices[nextMyIndex];
+                    var myPoint0 = myVertices[previousMyIndex];
                     var myPoint1 = myVertices[i];
                     Vector2 otherClosestPoint0;
                     Vector2 otherClosestPoint1;

@@ -321,27 +321,27 @@ namespace UserInterface.Facility
 					{
 						// The first save for a facility starts a cache entry at version 0, so
 						// after the increment below it holds version 1.
-						if (!UserProfile.currentUser.facilityBackgrounds.TryGetValue(m_CurrentUserFacility.id, out var user_background))
+						if (!UserProfile.currentUser.facilityBackgrounds.TryGetValue(m_CurrentUserFacility.id, out var userBackground))
 						{
-							user_background = new UserFacilityBackground();
-							user_background.facilityID = m_CurrentUserFacility.id;
-							user_background.version = 0;
+							userBackground = new UserFacilityBackground();
+							userBackground.facilityID = m_CurrentUserFacility.id;
+							userBackground.version = 0;
 
-							UserProfile.currentUser.facilityBackgrounds[m_CurrentUserFacility.id] = user_background;
+							UserProfile.currentUser.facilityBackgrounds[m_CurrentUserFacility.id] = userBackground;
 						}
 
-						user_background.position = m_EditBackgroundMeta.position;
-						user_background.rotation = m_EditBackgroundMeta.rotation;
-						user_background.scale = m_EditBackgroundMeta.scale;
-						user_background.metaFlags = m_EditBackgroundMeta.metaFlags;
-						user_background.version++;
+						userBackground.position = m_EditBackgroundMeta.position;
+						userBackground.rotation = m_EditBackgroundMeta.rotation;
+						userBackground.scale = m_EditBackgroundMeta.scale;
+						userBackground.metaFlags = m_EditBackgroundMeta.metaFlags;
+						userBackground.version++;
 
 						if (m_BackgroundTexture != null)
 						{
 							m_CurrentFacilityRenderer.SetBackgroundTexture(m_BackgroundTexture);
 						}
 
-						m_CurrentFacilityRenderer.SetBackgroundMetaOnly(user_background);
+						m_CurrentFacilityRenderer.SetBackgroundMetaOnly(userBackground);
 						SetEditMode(false);
 						// With the texture cleared, later saves in this session send only
 						// metadata, without a file section.
@@ -594,15 +594,15 @@ namespace UserInterface.Facility
 			if (Input.GetKeyDown(KeyCode.DownArrow))
 				m_DragStartRotation++;
 
-			float startDragAngle = Vector2.SignedAngle(Vector2.up, ((Vector2)Input.mousePosition - (Vector2)centerPos).normalized);
+			float currentAngle = Vector2.SignedAngle(Vector2.up, ((Vector2)Input.mousePosition - (Vector2)centerPos).normalized);
 			if (AppConstants.useMobileControls && Input.touchCount == 2)
-				startDragAngle = Vector2.SignedAngle(Vector2.up, (Input.touches[1].position - Input.touches[0].position).normalized);
+				currentAngle = Vector2.SignedAngle(Vector2.up, (Input.touches[1].position - Input.touches[0].position).normalized);
 
 			// The stored angle is last frame's angle, so only the change since then is applied.
 			// Lowering it by 0.5 with LeftArrow adds 0.5 degrees, and UpArrow adds 1. RightArrow
 			// and DownArrow subtract the same amounts.
-			float angleChange = startDragAngle - m_DragStartRotation;
-			m_DragStartRotation = startDragAngle;
+			float angleChange = currentAngle - m_DragStartRotation;
+			m_DragStartRotation = currentAngle;
 
 			m_EditBackgroundMeta.rotation += angleChange;
 			m_CurrentFacilityRenderer.SetBackgroundMetaOnly(m_EditBackgroundMeta, true);

@@ -377,7 +377,7 @@ namespace UserInterface.Tab
 			ImageDownloader imageDownloader = new ImageDownloader(
 				downloadRequests.ToArray(), 
 				CoroutineBehaviour.instance, 
-				(ImageDownloader) =>
+				(downloader) =>
 				{
 					OnGetFacilityImagesComplete();
 				});
@@ -1220,18 +1220,18 @@ namespace UserInterface.Tab
 			}
 		}
 
-		void OnChanged_Entity(EntityView entity)
+		void OnChanged_Entity(EntityView entityView)
 		{
-			UpdateEntity(entity.userEntity);
+			UpdateEntity(entityView.userEntity);
 			m_TimelineController.Refresh();
 
 			// Id 0 on the shown date means the entity left this view, so its view is removed and
 			// the selection cleared.
-			if (entity.userEntity.GetFacilityID(selectedDate) == 0)
+			if (entityView.userEntity.GetFacilityID(selectedDate) == 0)
 			{
-				Destroy(entity.gameObject);
+				Destroy(entityView.gameObject);
 
-				if (m_SelectedEntityView == entity)
+				if (m_SelectedEntityView == entityView)
 				{
 					OnSelect_Entity(null);
 				}
@@ -1436,11 +1436,11 @@ namespace UserInterface.Tab
 				{
 					// The label shows the facility's parent for the selected date. An unknown id,
 					// including 0, gives an empty label.
-					uint currentFacilityId = m_CurrentUserFacility.GetFacilityID(selectedDate);
-					UserFacility userFacilityForId = UserProfile.currentUser.GetUserFacilityByID(currentFacilityId);
-					if (userFacilityForId != null)
+					uint parentFacilityId = m_CurrentUserFacility.GetFacilityID(selectedDate);
+					UserFacility parentFacility = UserProfile.currentUser.GetUserFacilityByID(parentFacilityId);
+					if (parentFacility != null)
 					{
-						m_txtSelectedEntityLabel.text = userFacilityForId.nameA + " " + userFacilityForId.nameB;
+						m_txtSelectedEntityLabel.text = parentFacility.nameA + " " + parentFacility.nameB;
 					}
 					else
 					{

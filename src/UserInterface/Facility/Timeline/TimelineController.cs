@@ -220,11 +220,11 @@ namespace UserInterface.Facility.Timeline {
 
 					bool dayChanged = false;
 					foreach (var aircraft in userAircraft) {
-						var currentFacilityID = aircraft.GetFacilityID(previousDay);
-						var nextFacilityID = aircraft.GetFacilityID(currentDay);
+						var previousFacilityID = aircraft.GetFacilityID(previousDay);
+						var currentFacilityID = aircraft.GetFacilityID(currentDay);
 
-						if (currentFacilityID != nextFacilityID) {
-							if (currentFacilityID == m_FacilityID || nextFacilityID == m_FacilityID) {
+						if (previousFacilityID != currentFacilityID) {
+							if (previousFacilityID == m_FacilityID || currentFacilityID == m_FacilityID) {
 								monthChanged = true;
 								dayChanged = true;
 								break;
