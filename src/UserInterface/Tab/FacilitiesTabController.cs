@@ -929,8 +929,7 @@ namespace UserInterface.Tab
 		{
 			ListBoxItem item = ListBoxItem.Create(m_PrefabListBoxTextItem, userAircraft.tail, userAircraft.aircraftModel.make.makeName + " " + userAircraft.aircraftModel.modelName);
 			
-			Color itemTextColor = m_ListBoxFleetTextColor;
-			item.SetColor(itemTextColor, ((itemIndex % 2) == 0) ? m_ListBoxItemBackgroundColor : Color.white);
+			item.SetColor(m_ListBoxFleetTextColor, ((itemIndex % 2) == 0) ? m_ListBoxItemBackgroundColor : Color.white);
 			item.userData = userAircraft;
 
 			return item;

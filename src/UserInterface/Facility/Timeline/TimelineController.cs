@@ -196,12 +196,9 @@ namespace UserInterface.Facility.Timeline {
 		void RefreshColors() {
 			DateTime today = DateTime.Today;
 
-			Color defaultColor = m_ButtonDefaultColor;
-			Color changedColor = m_ButtonChangedColor;
-
 			var userAircraft = UserProfile.currentUser.GetAircraftInFacilityOnAnyDate(m_FacilityID);
 			for (int i=0; i < m_MonthButtons.Count; i++) {
-				m_MonthButtons[i].backgroundColor = defaultColor;
+				m_MonthButtons[i].backgroundColor = m_ButtonDefaultColor;
 				m_MonthButtons[i].fontStyle = FontStyle.Normal;
 
 				int year = GetYear(i+1, today.Day);
@@ -212,7 +209,7 @@ namespace UserInterface.Facility.Timeline {
 					DateTime previousDay = currentDay.AddDays(-1);
 
 					if (m_ViewedMonth == currentDay.Month) {
-						m_DayButtons[j].backgroundColor = defaultColor;
+						m_DayButtons[j].backgroundColor = m_ButtonDefaultColor;
 						m_DayButtons[j].fontStyle = FontStyle.Normal;
 					}
 
@@ -236,12 +233,12 @@ namespace UserInterface.Facility.Timeline {
 						// Stops scanning this month after its first changed day when it is not the
 						// viewed month, because the month flag is already set.
 						if (currentDay.Month != m_ViewedMonth) { break; }
-						m_DayButtons[j].backgroundColor = changedColor;
+						m_DayButtons[j].backgroundColor = m_ButtonChangedColor;
 					}
 				}
 
 				if (monthChanged) {
-					m_MonthButtons[i].backgroundColor = changedColor;
+					m_MonthButtons[i].backgroundColor = m_ButtonChangedColor;
 				}
 			}
 
